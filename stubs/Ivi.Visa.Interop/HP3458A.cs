@@ -43,8 +43,6 @@ namespace Ivi.Visa.Interop
 
 		void Execute(string command)
 		{
-			string[] words = command.Split(new[] { ' ' }, 2);
-			string arg = words.Length > 1 ? words[1].Trim() : "";
 			switch (command)
 			{
 				case "ID?": answer = "HP3458A"; return;
@@ -59,6 +57,8 @@ namespace Ivi.Visa.Interop
 						Accumulate(x);
 					return;
 			}
+			string[] words = command.Split(new[] { ' ' }, 2);
+			string arg = words.Length > 1 ? words[1].Trim() : "";
 			switch (words[0])
 			{
 				case "APER": return;
