@@ -390,6 +390,7 @@ namespace VISAComExample
     	       // If some Dmm is already open, then close the port.
     	        if (Globls.connected)
     	            Dmm.IO.Close();
+    	        Globls.connected = false;
         
     	        Dmm = new FormattedIO488Class();
 

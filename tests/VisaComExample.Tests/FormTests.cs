@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -63,6 +64,32 @@ namespace VisaComExample.Tests
 			Find<Button>("SelectAddress").PerformClick();
 			Assert.False(VISAComExample.VisaComExample.Globls.connected);
 			Assert.Equal("GPIB0::22", Find<TextBox>("addrType").Text);
+		}
+
+		// Run as a program: select each address given in turn; a path that ends the program ends only this process.
+		static void Main(string[] addresses)
+		{
+			using (FormTests test = new FormTests())
+				foreach (string address in addresses)
+				{
+					test.Find<TextBox>("addrType").Text = address;
+					test.Find<Button>("SelectAddress").PerformClick();
+				}
+		}
+
+		[Fact]
+		public void AddressWithNoDeviceAfterAConnectionEndsTheProgram()
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(FormTests).Assembly.CodeBase).LocalPath + "\" GPIB0::22 GPIB0::5");
+			start.UseShellExecute = false;
+			start.RedirectStandardError = true;
+			using (Process program = Process.Start(start))
+			{
+				string errors = program.StandardError.ReadToEnd();
+				program.WaitForExit();
+				Assert.DoesNotContain("Exception", errors);
+				Assert.Equal(0, program.ExitCode);
+			}
 		}
 
 		[Theory]
