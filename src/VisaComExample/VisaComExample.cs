@@ -343,7 +343,7 @@ namespace VISAComExample
 
 	public void ReturnReadings()
 	{
-    		double stdev;
+    		double result;
     
     		try
     		{
@@ -358,20 +358,20 @@ namespace VISAComExample
         		Nsamp.Text = NoSamp.ToString();
 
         		Dmm.WriteString("RMATH SDEV", true);
-        		stdev = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-        		Sdev.Text = stdev.ToString();
+        		result = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
+        		Sdev.Text = result.ToString();
 
         		Dmm.WriteString("RMATH MEAN", true);
-        		stdev = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-        		Mean.Text = stdev.ToString();
+        		result = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
+        		Mean.Text = result.ToString();
 
         		Dmm.WriteString("RMATH UPPER", true);
-        		stdev = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-        		Upper.Text = stdev.ToString();
+        		result = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
+        		Upper.Text = result.ToString();
 
         		Dmm.WriteString("RMATH LOWER", true);
-        		stdev = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
-        		Lower.Text = stdev.ToString();
+        		result = (double)Dmm.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
+        		Lower.Text = result.ToString();
         		Check_Error("ReturnReadings");
     		}
     		catch (Exception E)
